@@ -1,0 +1,11 @@
+namespace ObvoVik.Exchange.TransportAgent
+{
+	internal enum Action
+	{
+		None,
+		MessageDeleted,
+		MessageModified,
+		MessageForwarded,
+		MessageSclTagged
+	}
+}

@@ -1,0 +1,9 @@
+namespace ObvoVik.Exchange.TransportAgent
+{
+	internal enum AnalysisError
+	{
+		None = 0,
+		Timeout = 1,
+		Unknown = 2
+	}
+}
