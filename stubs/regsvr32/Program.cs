@@ -14,7 +14,7 @@ namespace Regsvr32
 		public static int Main(string[] args)
 		{
 			var unregister = args.Contains("/u");
-			var path = args.LastOrDefault(arg => !arg.StartsWith("/"));
+			var path = args.LastOrDefault(arg => arg != "/s" && arg != "/u");
 			if (path == null)
 			{
 				Console.WriteLine("Usage: regsvr32.exe /s [/u] \"path\"");
@@ -23,8 +23,9 @@ namespace Regsvr32
 
 			try
 			{
-				var classes = Assembly.LoadFrom(path.Replace('\\', '/')).GetTypes()
-					.Where(type => type.IsClass && Marshal.IsTypeVisibleFromCom(type) && type.IsDefined(typeof(GuidAttribute), false));
+				var assembly = Assembly.LoadFrom(path.Replace('\\', '/'));
+				var classes = assembly.GetTypes().Where(type => type.IsClass && type.IsPublic && type.IsDefined(typeof(GuidAttribute), false) &&
+					(type.GetCustomAttribute<ComVisibleAttribute>() ?? assembly.GetCustomAttribute<ComVisibleAttribute>() ?? new ComVisibleAttribute(true)).Value);
 				foreach (var type in classes)
 				{
 					var key = @"CLSID\" + type.GUID.ToString("B").ToUpperInvariant();
