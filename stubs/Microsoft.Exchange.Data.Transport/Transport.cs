@@ -46,7 +46,7 @@ namespace Microsoft.Exchange.Data.Transport
 
 	public class EnvelopeRecipient
 	{
-		public EnvelopeRecipient(RoutingAddress address)
+		internal EnvelopeRecipient(RoutingAddress address)
 		{
 			Address = address;
 		}
