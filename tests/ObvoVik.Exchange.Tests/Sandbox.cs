@@ -85,6 +85,8 @@ namespace ObvoVik.Exchange.Tests
 		public void Dispose()
 		{
 			Unload();
+			Environment.CurrentDirectory = Bin;
+			Directory.Delete(Folder, true);
 		}
 
 		private void Unload()
