@@ -661,19 +661,22 @@ namespace ObvoVik.Exchange.TransportAgentManager
                 };
 
                 // Executes command
-                Process proceso = new Process() { StartInfo = p };
-                bool command = proceso.Start();
-
-                // Read command output
-                string salidaComando = proceso.StandardOutput.ReadToEnd();
-
-                // Write output
-                if (!string.IsNullOrEmpty(salidaComando))
+                using (Process proceso = new Process() { StartInfo = p })
                 {
-                    TraceLog.WriteInConsole("> Output: " + salidaComando);
-                }
+                    bool command = proceso.Start();
 
-                return command;
+                    // Read command output
+                    string salidaComando = proceso.StandardOutput.ReadToEnd();
+                    proceso.WaitForExit();
+
+                    // Write output
+                    if (!string.IsNullOrEmpty(salidaComando))
+                    {
+                        TraceLog.WriteInConsole("> Output: " + salidaComando);
+                    }
+
+                    return command && 0 == proceso.ExitCode;
+                }
             }
             catch (Exception ex)
             {
@@ -997,32 +1000,33 @@ namespace ObvoVik.Exchange.TransportAgentManager
                         TraceLog.WriteInConsole("Command = " + cmdlet);
                         try
                         {
-                            Pipeline pipeLine = myRunSpace.CreatePipeline();
-                            pipeLine.Commands.Add(myCommand);
-                            results = pipeLine.Invoke(cmdlet);
-
-                            // Checking for errors.
-                            PipelineReader<Object> error = pipeLine.Error;
-                            if (null != error && 0 < error.Count)
+                            using (Pipeline pipeLine = myRunSpace.CreatePipeline())
                             {
-                                TraceLog.WriteInConsole("Error count: " + error.Count.ToString());
-                                TraceLog.WriteInConsole(error.Read().ToString());
-                                result = false;
-                            }
+                                pipeLine.Commands.Add(myCommand);
+                                results = pipeLine.Invoke(cmdlet);
 
-                            // Checking for output.
-                            PipelineReader<PSObject> output = pipeLine.Output;
-                            if (null != output && 0 < output.Count)
-                            {
-                                TraceLog.WriteInConsole("Output count: " + output.Count.ToString());
-                                TraceLog.WriteInConsole(output.Read().ToString());
-                            }
-                            pipeLine.Dispose();
+                                // Checking for errors.
+                                PipelineReader<Object> error = pipeLine.Error;
+                                if (null != error && 0 < error.Count)
+                                {
+                                    TraceLog.WriteInConsole("Error count: " + error.Count.ToString());
+                                    TraceLog.WriteInConsole(error.Read().ToString());
+                                    result = false;
+                                }
 
+                                // Checking for output.
+                                PipelineReader<PSObject> output = pipeLine.Output;
+                                if (null != output && 0 < output.Count)
+                                {
+                                    TraceLog.WriteInConsole("Output count: " + output.Count.ToString());
+                                    TraceLog.WriteInConsole(output.Read().ToString());
+                                }
+                            }
                         }
                         catch (Exception ex)
                         {
                             TraceLog.WriteInConsole(">> Exception in funtion EjecutarComandosExchange foreach = " + ex.Message);
+                            result = false;
                         }
                     }
                     myRunSpace.Close();

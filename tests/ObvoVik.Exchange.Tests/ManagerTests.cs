@@ -196,6 +196,14 @@ namespace ObvoVik.Exchange.Tests
 			}
 			using (var sandbox = Exchange())
 			{
+				// The agent is in the install folder, the engine isn't: regsvr32 fails
+				File.Copy(Path.Combine(Sandbox.Bin, "PSINExTransportAgent.dll"), Path.Combine(sandbox.Folder, "PSINExTransportAgent.dll"));
+				sandbox.Set(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ObvoVik\Nano Av\Setup", "Path", sandbox.Folder);
+				Assert.Equal(1, sandbox.Run(Manager, "InstallRouting"));
+				Assert.Null(sandbox.Get(KeyEngine, ""));
+			}
+			using (var sandbox = Exchange())
+			{
 				sandbox.Set(RoutingAgent, "AssemblyPath", Path.Combine(Sandbox.Bin, "PSINExTransportAgent.dll"));
 				sandbox.Set(RoutingAgent, "Enabled", 0);
 				Assert.Equal(1, sandbox.Run(Manager, "Install"));
