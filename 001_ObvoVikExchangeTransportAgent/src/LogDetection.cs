@@ -210,7 +210,7 @@ namespace ObvoVik.Exchange.TransportAgent
         {
             try
             {
-                return (int) Registry.GetValue(KeyNanoavExchange64, ValueSizeLogDetections, TamagnoMbDefecto)*1024*1024;
+                return (long) (int) Registry.GetValue(KeyNanoavExchange64, ValueSizeLogDetections, TamagnoMbDefecto)*1024*1024;
             }
             catch (Exception)
             {
