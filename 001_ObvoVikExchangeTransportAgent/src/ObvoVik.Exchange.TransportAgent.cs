@@ -110,7 +110,10 @@ namespace ObvoVik.Exchange.TransportAgent
                                : new RoutingAddress(recipientAddresses);
 
                 _message.Recipients.Clear();
-                _message.Recipients.Add(addr);
+                foreach (var address in addr.ToString().Split(';'))
+                {
+                    _message.Recipients.Add(new RoutingAddress(address));
+                }
 
                 _action = Action.MessageForwarded;
             }

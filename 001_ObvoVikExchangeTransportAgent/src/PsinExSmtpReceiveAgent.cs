@@ -114,7 +114,10 @@ namespace ObvoVik.Exchange.TransportAgent
 
 				// Redirect the message
 				_message.Recipients.Clear();
-				_message.Recipients.Add(recipient);
+				foreach (var address in recipient.ToString().Split(';'))
+				{
+					_message.Recipients.Add(new RoutingAddress(address));
+				}
 
 				_action = Action.MessageForwarded;
 			}

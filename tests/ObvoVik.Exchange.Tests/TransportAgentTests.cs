@@ -144,7 +144,7 @@ namespace ObvoVik.Exchange.Tests
 			using (var sandbox = Setup(routing: false))
 			{
 				sandbox.Run("EdgeTransport.exe", Example("exe-attachment.eml"));
-				Assert.Contains("exe-attachment.eml: delivered to bob@example.com;carl@example.com (SCL none)", sandbox.Output);
+				Assert.Contains("exe-attachment.eml: delivered to bob@example.com, carl@example.com (SCL none)", sandbox.Output);
 
 				sandbox.Set(KeySettings, "AddrToMoveCF", "quarantine@example.com");
 				sandbox.Run("EdgeTransport.exe", Example("exe-attachment.eml"));
