@@ -24,7 +24,7 @@ namespace ObvoVik.Exchange.TransportAgent
         private const int NnsAnalyzableElementTypeExchangeTransport = 3;
 
         private Action _action;
-        private AnalysisError _analisisError;
+        private AnalysisError _analysisError;
         private DetecionType _detectionType;
 
         private EventType _eventType;
@@ -38,7 +38,7 @@ namespace ObvoVik.Exchange.TransportAgent
             OnRoutedMessage += OnRoutedMessageHandler;
         }
 
-        #region IPsExtAgent members
+        #region IPSExTransportAgentCallback members
 
         public void GetSenderAddress(out string senderAddress)
         {
@@ -81,7 +81,7 @@ namespace ObvoVik.Exchange.TransportAgent
 
         public void SetAnalysisError(sbyte isTimeoutError)
         {
-            _analisisError = isTimeoutError != 0 ? AnalysisError.Timeout : AnalysisError.Unknown;
+            _analysisError = isTimeoutError != 0 ? AnalysisError.Timeout : AnalysisError.Unknown;
         }
 
         public void SetDetection(sbyte isSpam, sbyte isContentFilter)
@@ -209,9 +209,9 @@ namespace ObvoVik.Exchange.TransportAgent
                 var clsidEan = new Guid(clsidEAnEngine);
                 var iidIpSexAn = new Guid(iidIpSexAnTransportScanInvoke);
 
-                object cys = NativeWin32Methods.CoCreateInstance(clsidEan, null, 1, iidIpSexAn);
+                var unknown = NativeWin32Methods.CoCreateInstance(clsidEan, null, 1, iidIpSexAn);
 
-                var psExAnTransportScanInvoke = cys as IPSExAnTransportScanInvoke;
+                var psExAnTransportScanInvoke = unknown as IPSExAnTransportScanInvoke;
 
                 if (psExAnTransportScanInvoke != null)
                 {
@@ -225,7 +225,7 @@ namespace ObvoVik.Exchange.TransportAgent
                     if (_message.Message.TnefPart == null)
                     {
                         _action = Action.None;
-                        _analisisError = AnalysisError.None;
+                        _analysisError = AnalysisError.None;
                         _detectionType = DetecionType.None;
 
                         var log = new LogDetection();
@@ -238,7 +238,7 @@ namespace ObvoVik.Exchange.TransportAgent
                             _message.Properties.Add(AnalyzedProperty, true);
                         }
 
-                        switch (_analisisError)
+                        switch (_analysisError)
                         {
                             case AnalysisError.None:
                                 log.Log(_action, _detectionType);
@@ -285,9 +285,9 @@ namespace ObvoVik.Exchange.TransportAgent
                 var clsidEan = new Guid(clsidEAnEngine);
                 var iidIpSexAn = new Guid(iidIpSexAnTransportScanInvoke);
 
-                object cys = NativeWin32Methods.CoCreateInstance(clsidEan, null, 1, iidIpSexAn);
+                var unknown = NativeWin32Methods.CoCreateInstance(clsidEan, null, 1, iidIpSexAn);
 
-                var psExAnTransportScanInvoke = cys as IPSExAnTransportScanInvoke;
+                var psExAnTransportScanInvoke = unknown as IPSExAnTransportScanInvoke;
 
                 if (psExAnTransportScanInvoke != null)
                 {
@@ -307,14 +307,14 @@ namespace ObvoVik.Exchange.TransportAgent
                         else
                         {
                             _action = Action.None;
-                            _analisisError = AnalysisError.None;
+                            _analysisError = AnalysisError.None;
                             _detectionType = DetecionType.None;
 
                             var log = new LogDetection();
                             log.SetMessage(_message);
                             psExAnTransportScanInvoke.Scan(this);
 
-                            switch (_analisisError)
+                            switch (_analysisError)
                             {
                                 case AnalysisError.None:
                                     log.Log(_action, _detectionType);

@@ -130,12 +130,12 @@ namespace ObvoVik.Exchange.TransportAgent
 		{
 			try
 			{
-				var bArray = new byte[length];
-				System.Runtime.InteropServices.Marshal.Copy(messageContent, bArray, 0, length);
-				var mess = _message.GetMimeWriteStream();
-				mess.Write(bArray, 0, length);
-				mess.Flush();
-				mess.Close();
+				var content = new byte[length];
+				System.Runtime.InteropServices.Marshal.Copy(messageContent, content, 0, length);
+				var stream = _message.GetMimeWriteStream();
+				stream.Write(content, 0, length);
+				stream.Flush();
+				stream.Close();
 				_action = Action.MessageModified;
 			}
 			catch (Exception)
