@@ -104,9 +104,7 @@ namespace ObvoVik.Exchange.TransportAgent
 
         private string DetectionTypeToString(DetecionType detectionType)
         {
-            var trim = new char[2];
-            trim.SetValue(',', 0);
-            trim.SetValue(' ', 1);
+            var trim = new[] {',', ' '};
 
             string types = null;
             if ((detectionType & DetecionType.Spam) != 0)

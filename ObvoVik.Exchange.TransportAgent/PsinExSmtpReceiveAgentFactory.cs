@@ -7,8 +7,7 @@ namespace ObvoVik.Exchange.TransportAgent
 	{
 		public override SmtpReceiveAgent CreateAgent(SmtpServer server)
 		{
-			var psinExSmtpReceiveAgent = new PsinExSmtpReceiveAgent();
-			return psinExSmtpReceiveAgent;
+			return new PsinExSmtpReceiveAgent();
 		}
 	}
 }
