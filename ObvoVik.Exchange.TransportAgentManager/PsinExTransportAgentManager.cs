@@ -7,7 +7,6 @@ using System.Management.Automation;
 using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Diagnostics;
-using ObvoVik.Exchange.TransportAgentManager;
 
 namespace ObvoVik.Exchange.TransportAgentManager
 {
@@ -304,10 +303,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
         private static bool UninstallSmtp()
         {
             // Check version
-            bool instaladoRouting;
+            bool instaladoSmtp;
             if (ExchangeVersion.v2013 <= _exchangeVersion)
             {
-                instaladoRouting = EstaProteccionInstalada(false);
+                instaladoSmtp = EstaProteccionInstalada(false);
             }
             else
             {
@@ -317,16 +316,16 @@ namespace ObvoVik.Exchange.TransportAgentManager
 
             // Check status
             bool transporteRegistrado = EstaRegistradoTransporte();
-            bool instaladoSmtp = EstaProteccionInstalada(true);
+            bool instaladoRouting = EstaProteccionInstalada(true);
             bool removerTransporte = true;
-            if (transporteRegistrado && !instaladoSmtp)
+            if (transporteRegistrado && !instaladoRouting)
             {
                 removerTransporte = RegistrarDll(GetPathTransporteRegistro(), false);
             }
 
             // Build command
             StringCollection comandos = new StringCollection();
-            if (instaladoRouting)
+            if (instaladoSmtp)
             {
                 string desinstalar; GetCommandDesinstalar(out desinstalar, false);
                 comandos.Add(desinstalar);
@@ -438,10 +437,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
         private static bool InstallSmtp()
         {
             // Check version
-            bool instaladoRouting;
+            bool instaladoSmtp;
             if (ExchangeVersion.v2013 <= _exchangeVersion)
             {
-                instaladoRouting = EstaProteccionInstalada(false);
+                instaladoSmtp = EstaProteccionInstalada(false);
             }
             else
             {
@@ -457,7 +456,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
             }
 
             // Build commands
-            if (!instaladoRouting)
+            if (!instaladoSmtp)
             {
                 string comando;
                 GetCommandInstalar(out comando, false);
