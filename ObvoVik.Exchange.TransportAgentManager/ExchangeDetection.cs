@@ -55,17 +55,17 @@ namespace ObvoVik.Exchange.TransportAgentManager
 
             try
             {
-                int admorVersion = (int)Registry.GetValue(KeyExchangeSetup2003, ValueExchangeServerAdminVersion, -1);
-                if (65 == admorVersion)
+                int adminVersion = (int)Registry.GetValue(KeyExchangeSetup2003, ValueExchangeServerAdminVersion, -1);
+                if (65 == adminVersion)
                 {
                     res = true;
                     versionNumber = "6.5";
 
-                    int exList = (int)Registry.GetValue(KeyExchangeSetup2003, ValueCurrentBuild, -1);
-                    if (-1 != exList)
+                    int currentBuild = (int)Registry.GetValue(KeyExchangeSetup2003, ValueCurrentBuild, -1);
+                    if (-1 != currentBuild)
                     {
-                        int minor = (exList & 0x0000ffff);
-                        int build = (exList >> 16);
+                        int minor = (currentBuild & 0x0000ffff);
+                        int build = (currentBuild >> 16);
                         versionNumber = "6.5." + minor.ToString() + "." + build.ToString();
                     }
 
